@@ -45,6 +45,7 @@ namespace Actu
                 // the runtime reads them at startup.
                 Environment.SetEnvironmentVariable("PYTHONHOME", pythonPath);
                 Environment.SetEnvironmentVariable("PYTHONPATH", pythonPath_scripts);
+                Runtime.PythonDLL = dllPath;
                 PythonEngine.Initialize();
 
                 dynamic sys = Py.Import("sys");

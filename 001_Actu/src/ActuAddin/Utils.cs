@@ -58,10 +58,10 @@ namespace ActuAddin
         internal static object[,] ToMatrixAcceptableByCSharp(PyObject range)
         {
             var pythonMatrix = new List<List<object>>();
-            foreach (dynamic row in range)
+            foreach (dynamic row in new PyIterable(range))
             {
                 var csharpRow = new List<object>();
-                foreach (dynamic element in row)
+                foreach (dynamic element in new PyIterable(row))
                 {
                     // Checks run in order, so the "erreur" text marker passes through as the
                     // Python object before any type test; the float test comes before int, and
@@ -97,7 +97,7 @@ namespace ActuAddin
             var pythonMatrix = new List<object>();
             // Only the first row of the returned object is read, so a table yields its top row as
             // a flat vector.
-            foreach (dynamic element in range[0])
+            foreach (dynamic element in new PyIterable(range[0]))
             {
                 // Values whose Python type name contains "numpy" become doubles; other elements
                 // stay as Python objects.
