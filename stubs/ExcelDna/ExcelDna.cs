@@ -136,6 +136,8 @@ namespace ExcelDna.Registration
 
         private static object Convert(object value, Type type)
         {
+            if (type == typeof(object[,]) && !(value is object[,]))
+                return new object[,] { { value } };
             if (type == typeof(object) || type == typeof(object[,]) || value == null)
                 return value;
             return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
