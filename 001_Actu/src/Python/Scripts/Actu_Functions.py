@@ -54,6 +54,14 @@ def _rebuild(lx, q, start):
     return out
 
 
+def _at(row, s):
+    """Row value at fractional positions s, linear between whole positions, 0 past the row."""
+    s = np.asarray(s, dtype=float)
+    ext = np.append(row, [0.0, 0.0])
+    k = np.clip(np.floor(s + 1e-9).astype(int), 0, len(row))
+    return ext[k] * (1 - (s - k)) + ext[k + 1] * (s - k)
+
+
 class _Table:
     """lx of a table by age (0 past its last age); l(t) interpolates linearly between whole ages."""
 
@@ -102,10 +110,7 @@ class _Table:
         if np.any(t < self.start - 1e-9):
             raise Exception("âge %g antérieur au début de la table %s pour cette génération (âge minimal %d)"
                             % (np.min(t), self.name, self.start))
-        ext = np.append(self.lx, [0.0, 0.0])
-        k = np.clip(np.floor(t + 1e-9).astype(int), 0, len(self.lx))
-        f = np.clip(t - k, 0, 1)
-        return ext[k] * (1 - f) + ext[k + 1] * f
+        return _at(self.lx, t)
 
     def p(self, x, t):
         """Probability that a head aged x lives t more years."""
@@ -418,14 +423,6 @@ def _law(law, age, anc=None):
     if anc is not None and not 0 <= anc <= last:
         raise Exception("ancienneté %g hors de la %s (0 à %d %s)" % (anc, label, last, unit))
     return np.nan_to_num(data[int(np.searchsorted(ages, max(age, ages[0]))), 1:], nan=0.0)
-
-
-def _at(row, s):
-    """Row value at fractional positions s, linear between whole positions, 0 past the row."""
-    s = np.asarray(s, dtype=float)
-    ext = np.append(row, [0.0, 0.0])
-    k = np.clip(np.floor(s + 1e-9).astype(int), 0, len(row))
-    return ext[k] * (1 - (s - k)) + ext[k + 1] * (s - k)
 
 
 def lxx_IJ(age_IJ, anc_IJ):
