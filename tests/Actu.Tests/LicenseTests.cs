@@ -54,10 +54,10 @@ namespace Actu.Tests
         public void StatusForTheCurrentUserAndMachine()
         {
             var other = LicenseManager.CreateAddinLicense("someone-else", "M-1", LicenseManager.ProductBasicAddin, DateTime.Today, DateTime.MaxValue, _privateKey);
-            Assert.Equal(LicenseStatus.InvalidForCurrentUser, LicenseManager.GetLicenseInformation(other, _publicKey, "ActuEasy.Addin").LicenseStatus);
+            Assert.Equal(LicenseStatus.InvalidForCurrentUser, LicenseManager.GetLicenseInformation(other, _publicKey, "Actu").LicenseStatus);
             // the machine id comes from WMI: another machine's id is refused (under Mono, WMI throws: Error)
             var mine = LicenseManager.CreateAddinLicense(Environment.UserName, "M-1", LicenseManager.ProductBasicAddin, DateTime.Today, DateTime.MaxValue, _privateKey);
-            Assert.False(LicenseManager.GetLicenseInformation(mine, _publicKey, "ActuEasy.Addin").IsValid);
+            Assert.False(LicenseManager.GetLicenseInformation(mine, _publicKey, "Actu").IsValid);
         }
 
         [Fact]
