@@ -55,6 +55,8 @@ namespace ExcelDna.Integration
 
     public delegate object ExcelFunc();
 
+    public delegate void ExcelAction();
+
     public static class ExcelAsyncUtil
     {
         private static readonly Dictionary<string, Task<object>> _tasks = new Dictionary<string, Task<object>>();
@@ -65,7 +67,7 @@ namespace ExcelDna.Integration
         /// </summary>
         public static object Run(string callerFunctionName, object callerParameters, ExcelFunc runFunc)
         {
-            var key = callerFunctionName + "|" + string.Join("|", (callerParameters as object[] ?? new[] { callerParameters }).Select(p => p?.ToString()));
+            var key = callerFunctionName + "|" + string.Join("|", (callerParameters as object[] ?? new[] { callerParameters }).Select(Key));
             lock (_tasks)
             {
                 if (!_tasks.TryGetValue(key, out var task))
@@ -79,6 +81,33 @@ namespace ExcelDna.Integration
                 return task.Result;
             }
         }
+
+        private static readonly Queue<ExcelAction> _macros = new Queue<ExcelAction>();
+
+        /// <summary>Runs the action once Excel is ready again (when the host calls RunQueuedMacros).</summary>
+        public static void QueueAsMacro(ExcelAction action)
+        {
+            lock (_macros) _macros.Enqueue(action);
+        }
+
+        public static void RunQueuedMacros()
+        {
+            while (true)
+            {
+                ExcelAction action;
+                lock (_macros)
+                {
+                    if (_macros.Count == 0) return;
+                    action = _macros.Dequeue();
+                }
+                action();
+            }
+        }
+
+        /// <summary>A parameter's part of the key; an array (a range) counts by its size and values.</summary>
+        private static string Key(object parameter) => parameter is Array array
+            ? string.Join("x", Enumerable.Range(0, array.Rank).Select(array.GetLength)) + "{" + string.Join("|", array.Cast<object>().Select(Key)) + "}"
+            : parameter?.ToString();
 
         /// <summary>Lets the host wait for the running calls before it recalculates, as Excel does.</summary>
         public static void WaitPending()

@@ -61,11 +61,13 @@ namespace ExcelHost
             return wb;
         }
 
-        public void Close(object wb)
+        /// <summary>The save prompt comes after WorkbookBeforeClose; the user may cancel the close there.</summary>
+        public void Close(object wb, bool cancelAtSavePrompt = false)
         {
             var args = new object[] { wb, false };
             Event("WorkbookBeforeClose")?.DynamicInvoke(args);
-            if (!(bool)args[1]) Books.Remove(wb);
+            if (!(bool)args[1] && !cancelAtSavePrompt) Books.Remove(wb);
+            ExcelAsyncUtil.RunQueuedMacros();
         }
 
         /// <summary>Starts the add-in as Excel loads an .xll.</summary>

@@ -33,6 +33,10 @@ namespace Actu.Tests
             Excel.App.Close(other);
             using (Py.GIL())
                 Assert.False(Py.Import("Excel_Manager").GetAttr("ExcelManager").GetAttr("workbook").IsNone());
+            // the user cancels the close at the save prompt: the workbook stays open, and so do the tables
+            Excel.App.Close(Excel.Workbook, cancelAtSavePrompt: true);
+            using (Py.GIL())
+                Assert.False(Py.Import("Excel_Manager").GetAttr("ExcelManager").GetAttr("workbook").IsNone());
             Excel.App.Close(Excel.Workbook);
             using (Py.GIL())
                 Assert.True(Py.Import("Excel_Manager").GetAttr("ExcelManager").GetAttr("workbook").IsNone());

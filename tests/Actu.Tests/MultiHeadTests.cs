@@ -24,6 +24,11 @@ namespace Actu.Tests
             Assert.Equal(Excel.Num("ax", "TH0002DC", 60, 0.01), (double)result[0, 0], 12);
             Assert.Equal(Excel.Num("ax", "TD8890", 50, 0.02), (double)result[1, 0], 12);
             Assert.Equal(Excel.Num("ax", "TG05F", 70, 0.01, 1950), (double)result[2, 0], 12);
+            // two cells, one function, other ranges: each gets the result of its own range
+            var other = new object[,] { { "TD8890", 50.0, 0.02, ExcelEmpty.Value } };
+            Assert.Equal("Calcul en cours...", Excel.Call("Func_by_matrix", "ax", Heads));
+            Assert.Equal(result[1, 0], ((object[,])Async("Func_by_matrix", "ax", other))[0, 0]);
+            Assert.Equal(result[0, 0], ((object[,])Excel.Call("Func_by_matrix", "ax", Heads))[0, 0]);
         }
 
         [Fact]
@@ -38,8 +43,15 @@ namespace Actu.Tests
         [Fact]
         public void SumByMatrixWeighsByTheAmounts()
         {
-            var result = (object[,])Async("s_Func_by_matrix", "ax", new object[,] { { 2.0, "TH0002DC", 60.0, 0.01 }, { 3.0, "TD8890", 50.0, 0.02 } });
+            var heads = new object[,] { { 2.0, "TH0002DC", 60.0, 0.01 }, { 3.0, "TD8890", 50.0, 0.02 } };
+            var result = (object[,])Async("s_Func_by_matrix", "ax", heads);
             Assert.Equal(2 * Excel.Num("ax", "TH0002DC", 60, 0.01) + 3 * Excel.Num("ax", "TD8890", 50, 0.02), (double)result[0, 0], 10);
+            // an edited amount is computed again
+            Assert.Equal("Calcul en cours...", Excel.Call("s_Func_by_matrix", "ax", heads));
+            heads[0, 0] = 4.0;
+            Assert.Equal(4 * Excel.Num("ax", "TH0002DC", 60, 0.01) + 3 * Excel.Num("ax", "TD8890", 50, 0.02), (double)((object[,])Async("s_Func_by_matrix", "ax", heads))[0, 0], 10);
+            heads[0, 0] = 2.0;
+            Assert.Equal(result[0, 0], ((object[,])Excel.Call("s_Func_by_matrix", "ax", heads))[0, 0]);
         }
 
         [Fact]
@@ -60,6 +72,7 @@ namespace Actu.Tests
             Assert.Equal(Excel.Num("qx", "TH0002DC", 61), (double)result[1, 0], 12);
             var refused = (object[,])Excel.Call("Func_by_range", "qx", new object[,] { { "TH0002DC" }, { "TF0002DC" } }, new object[,] { { 60.0 }, { 61.0 }, { 62.0 } });
             Assert.Equal("#ERROR les vecteurs doivent avoir la même longueur", refused[0, 0]);
+            Assert.Equal("#ERROR table inconnue : TH0002'DC", ((object[,])Excel.Call("Func_by_range", "qx", "TH0002'DC", 60.0))[0, 0]);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using ExcelDna.Integration;
 using log4net;
 using Microsoft.Office.Interop.Excel;
 using System;
@@ -25,25 +26,31 @@ namespace ActuAddin
         }
 
         /// <summary>
-        /// Fires before Excel commits the close; cancel is left untouched, so the close always
-        /// proceeds. An unknown workbook still triggers the empty check below.
+        /// Fires before Excel commits the close; cancel is left untouched. The user may still
+        /// cancel at the save prompt, so the cache is updated once Excel is ready again, and only
+        /// if the workbook is gone. An unknown workbook still triggers the empty check below.
         /// </summary>
         internal void OnWorkbookBeforeClose(Workbook wb, ref bool cancel)
         {
             _logger.Info("WorkbookBeforeClose event fired");
-            if (_workbooks.Remove(wb))
+            ExcelAsyncUtil.QueueAsMacro(() =>
             {
-                _logger.Info($"Excel workbook removed from cache - Total workbooks count : {_workbooks.Count}");
-            }
-            // Runs on every close while the set is empty, so both callbacks can fire repeatedly if
-            // untracked workbooks keep closing.
-            if (!_workbooks.Any())
-            {
-                _logger.Info("All Excel workbooks closed.");
-                // Add-in callback runs before the instance is reported empty.
-                _onAllWorkbooksClosed?.Invoke();
-                _onInstanceEmpty?.Invoke(_excelApp);
-            }
+                if (_excelApp.Workbooks.Cast<Workbook>().Contains(wb))
+                    return;
+                if (_workbooks.Remove(wb))
+                {
+                    _logger.Info($"Excel workbook removed from cache - Total workbooks count : {_workbooks.Count}");
+                }
+                // Runs on every close while the set is empty, so both callbacks can fire repeatedly if
+                // untracked workbooks keep closing.
+                if (!_workbooks.Any())
+                {
+                    _logger.Info("All Excel workbooks closed.");
+                    // Add-in callback runs before the instance is reported empty.
+                    _onAllWorkbooksClosed?.Invoke();
+                    _onInstanceEmpty?.Invoke(_excelApp);
+                }
+            });
         }
     }
 }

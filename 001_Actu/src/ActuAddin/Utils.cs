@@ -32,8 +32,9 @@ namespace ActuAddin
             var toAdd = arg as double?;
             if (toAdd != null)
                 return ((double)toAdd).ToString(CultureInfo.InvariantCulture);
+            // Backslashes and quotes are escaped, so l'a gives 'l\'a'.
             if (arg is string)
-                return String.Format("'{0}'", arg);
+                return String.Format("'{0}'", ((string)arg).Replace("\\", "\\\\").Replace("'", "\\'"));
             return arg.ToString();
         }
 

@@ -19,7 +19,7 @@ namespace Actu.Functions
         /// The logger is keyed on PrevFunctions, not this class, so entries from these functions
         /// appear under that logger's name and follow its configuration.
         /// </summary>
-        private static readonly ILog _logger = log4net.LogManager.GetLogger(typeof(PrevFunctions));
+        private static readonly ILog _logger = log4net.LogManager.GetLogger(typeof(CashflowPrevFunctions));
 
         /// <summary>
         /// ExplicitRegistration means Excel-DNA does not pick this method up by itself; it only

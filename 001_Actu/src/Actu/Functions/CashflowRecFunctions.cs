@@ -369,6 +369,6 @@ namespace Actu.Functions
         /// This one logger is shared by all the functions in the class. Every caught exception is
         /// logged in full before its message is returned to the cell.
         /// </summary>
-        private static readonly log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(RecFunctions));
+        private static readonly log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(CashflowRecFunctions));
     }
 }

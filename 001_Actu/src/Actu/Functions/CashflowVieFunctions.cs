@@ -14,7 +14,7 @@ namespace Actu.Functions
     /// </summary>
     public class CashflowVieFunctions
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(VieFunctions));
+        private static readonly ILog _logger = LogManager.GetLogger(typeof(CashflowVieFunctions));
         /// <summary>
         /// Groups all these functions under one category in the Excel function wizard.
         /// ExplicitRegistration means they appear only when registered by the add-in.

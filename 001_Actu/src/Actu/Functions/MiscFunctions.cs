@@ -75,10 +75,10 @@ namespace Actu.Functions
                 // Excel-supplied array.
                 var matrix = Utils.ToMatrixAcceptableByPython(range);
 
-                // The async call is keyed by the name and the function argument only, so two cells
-                // with the same function but different ranges share one pending task and one
+                // The async call is keyed by the name, the function argument and the range, so two
+                // cells with the same function but different ranges each get their own task and
                 // result.
-                object resultat = ExcelAsyncUtil.Run("Func_by_matrix", new object[] { function }, delegate
+                object resultat = ExcelAsyncUtil.Run("Func_by_matrix", new object[] { function, range }, delegate
                 {
                     try
                     {
@@ -128,7 +128,7 @@ namespace Actu.Functions
                 }
                 var matrix = Utils.ToMatrixAcceptableByPython(range);
 
-                object resultat = ExcelAsyncUtil.Run("s_Func_by_matrix", new object[] { function }, delegate
+                object resultat = ExcelAsyncUtil.Run("s_Func_by_matrix", new object[] { function, range }, delegate
                 {
                     try
                     {
