@@ -16,8 +16,8 @@ namespace Actu.Functions
     {
         private const string CATEGORY = "ACTU_PREV_CASH_FLOW";
         /// <summary>
-        /// The logger is keyed on PrevFunctions, not this class, so entries from these functions
-        /// appear under that logger's name and follow its configuration.
+        /// The logger is keyed on this class, so entries from these functions appear under its
+        /// name and follow its configuration.
         /// </summary>
         private static readonly ILog _logger = log4net.LogManager.GetLogger(typeof(CashflowPrevFunctions));
 
