@@ -146,7 +146,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Taux d'actualisation vie")] double i_vie,
             [ExcelArgument(Description = "Frais de gestion")] double g,
             [ExcelArgument(Description = "Année de naissance")] int annee_nais,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "[Opt] Périodicité annuelle de regroupement des cashflow (1, 2, 4, 6 ou 12) - 12 par défaut-")] int per_cf = 12,

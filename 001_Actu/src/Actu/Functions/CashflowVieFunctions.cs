@@ -30,7 +30,7 @@ namespace Actu.Functions
             ExplicitRegistration = true,
             Description = "Cashflow probables correspondant au versement d'une rente annuelle de 1 euro à terme échu sur la tête d'âge x")]
         public static object[] CF_ax(
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age")] double x,
             [ExcelArgument(Description = "Taux d'actualisation")] double i,
             [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0,
@@ -79,7 +79,7 @@ namespace Actu.Functions
             ExplicitRegistration = true,
             Description = "Cashflow probables correspondant au versement d'une rente annuelle terme à échoir de 1 euro de l'âge x à l'âge x+n")]
         public static object[] CF_axn(
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age")] double x,
             [ExcelArgument(Description = "n: durée de la garantie")] int n,
             [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -119,8 +119,8 @@ namespace Actu.Functions
             ExplicitRegistration = true,
             Description = "Cashflow probables correspondant au versement d'une rente annuelle de 1 euro sur la tête au premier dècès xy")]
         public static object[] CF_axy(
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
             [ExcelArgument(Description = "Age de la tête x")] double x,
             [ExcelArgument(Description = "Age de la tête y")] double y,
             [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -160,7 +160,7 @@ namespace Actu.Functions
             ExplicitRegistration = true,
             Description = "Cashflow probables correspondant au versement d'un capital de 1 euro au décès de la tête d'âge x")]
         public static object[] CF_Ax_(
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age")] double x,
             [ExcelArgument(Description = "Taux d'actualisation")] double i,
             [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0,
@@ -196,7 +196,7 @@ namespace Actu.Functions
             ExplicitRegistration = true,
             Description = "Cashflow probables correspondant au versement d'un capital de 1 euro si le décès a lieu entre l'âge x et xt")]
         public static object[] CF_Ax_n(
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age de départ")] double x,
             [ExcelArgument(Description = "Age terme de la garantie")] int xt,
             [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -234,8 +234,8 @@ namespace Actu.Functions
             ExplicitRegistration = true,
             Description = "Cashflow probables correspondant au versement d'un capital de 1 euro au premier décès de xy")]
         public static object[] CF_Axy_(
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
             [ExcelArgument(Description = "Age de la tête x")] double x,
             [ExcelArgument(Description = "Age de la tête y")] double y,
             [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -282,7 +282,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "[Opt] Périodicité annuelle de regroupement des cashflow (1, 2, 4, 6 ou 12) - 12 par défaut-")] int per_cf = 12,
             [ExcelArgument(Description = "[Opt] check = 1: PM - CashFlow actualisés, check = 0:  CashFlow -0 par défaut-")] bool check = false)
         {
@@ -329,8 +329,8 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] int m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string tablex,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string tabley,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string tablex,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string tabley,
             [ExcelArgument(Description = "[Opt] Année de naissance de la tête x")] int ann_nai_x = 0,
             [ExcelArgument(Description = "[Opt] Année de naissance de la tête y")] int ann_nai_y = 0,
             [ExcelArgument(Description = "[Opt] typ_cal=1 : calcul sans réversion i.e. tête x uniquement, typ_cal=2 : pour la partie réversion uniquement i.e. tête y uniquement sinon 0 ")] int typ_cal = 0,
@@ -378,7 +378,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age minimum du palier n°1 (exemple: si le 1er palier de la rente éducation est de 0 à 5 inclus : x0=0 et x1=6)")] int x0,
             [ExcelArgument(Description = "Age maximum du palier n°1 (exemple: si l'âge maximum est de 5 ans inclus, mettre 6 ans) (x1>x0)")] int x1,
             [ExcelArgument(Description = "Age maximum du palier n°2 (x2>x1) (à défaut de palier 2 mettre x2=x1+1)")] int x2,

@@ -1,3 +1,4 @@
+using ActuAddin;
 using ExcelDna.Integration;
 using log4net;
 using Python.Runtime;
@@ -33,7 +34,7 @@ namespace Actu.Functions
         /// </summary>
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Dx(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
           [ExcelArgument(Description = "Age")] int x,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
           [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0
@@ -80,7 +81,7 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Nx(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
           [ExcelArgument(Description = "Age")] int x,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
           [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0
@@ -109,7 +110,7 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Rx(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
           [ExcelArgument(Description = "Age")] int x,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
           [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0
@@ -138,7 +139,7 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Sx(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
           [ExcelArgument(Description = "Age")] int x,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
           [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0
@@ -167,7 +168,7 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Mx(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
           [ExcelArgument(Description = "Age")] int x,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
           [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0
@@ -196,7 +197,7 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Cx(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
           [ExcelArgument(Description = "Age")] int x,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
           [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0
@@ -233,8 +234,8 @@ namespace Actu.Functions
         /// </summary>
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Dxy(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
           [ExcelArgument(Description = "Age de la tête x")] int x,
           [ExcelArgument(Description = "Age de la tête y")] int y,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -268,8 +269,8 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Nxy(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
           [ExcelArgument(Description = "Age de la tête x")] int x,
           [ExcelArgument(Description = "Age de la tête y")] int y,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -300,8 +301,8 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Cxy(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
           [ExcelArgument(Description = "Age de la tête x")] int x,
           [ExcelArgument(Description = "Age de la tête y")] int y,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -332,8 +333,8 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Rxy(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
           [ExcelArgument(Description = "Age de la tête x")] int x,
           [ExcelArgument(Description = "Age de la tête y")] int y,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -364,8 +365,8 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Sxy(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
           [ExcelArgument(Description = "Age de la tête x")] int x,
           [ExcelArgument(Description = "Age de la tête y")] int y,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -396,8 +397,8 @@ namespace Actu.Functions
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le nombre de commutation")]
         public static object Mxy(
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-          [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+          [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
           [ExcelArgument(Description = "Age de la tête x")] int x,
           [ExcelArgument(Description = "Age de la tête y")] int y,
           [ExcelArgument(Description = "Taux d'actualisation")] double i,

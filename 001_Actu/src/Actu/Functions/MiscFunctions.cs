@@ -385,7 +385,7 @@ namespace Actu.Functions
         }
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le coefficient d'une table de mortalité")]
-        public static object lx([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object lx([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
         [ExcelArgument(Description = "Age")] int x,
         [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0)
         {
@@ -416,7 +416,7 @@ namespace Actu.Functions
         /// a percentage shock; "0" lists the available tables.
         /// </summary>
         [ExcelFunction(Category = CATEGORY,ExplicitRegistration = true, Description = "Affiche la liste des tables et les lx associés.  '0': liste les tables disponibles,  ‘TG05U_20’ : lx de la TG05U avec choc de longévité de 20%, ‘TD8890_-10', ... ")]
-        public static object[,] edit_table([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table)
+        public static object[,] edit_table([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table)
         {
             try
             {

@@ -113,7 +113,7 @@ namespace Actu.Functions
             [ExcelDna.Integration.ExcelArgument(Description = "Taux d'actualisation vie")] double i_vie,
             [ExcelDna.Integration.ExcelArgument(Description = "Frais de gestion")] double g,
             [ExcelDna.Integration.ExcelArgument(Description = "Année de naissance")] int annee_nais,
-            [ExcelDna.Integration.ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelDna.Integration.ExcelArgument(Description = ActuAddin.Const.REGULATORY_TABLES)] string table,
             [ExcelDna.Integration.ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelDna.Integration.ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e)
         {

@@ -1,6 +1,7 @@
 using System;
 using ExcelDna.Integration;
 using Python.Runtime;
+using ActuAddin;
 using LicenseManagement;
 using System.Windows.Forms;
 
@@ -112,7 +113,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Montant de la rente")] double rente,
             [ExcelArgument(Description = "[Opt] 1: Garantie avec une durée maximale  sinon 0 ou vide")] bool dur_max_gar = false,
             [ExcelArgument(Description = "[Opt] Durée max de la garantie en années")] int dur_max = 0
@@ -179,7 +180,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age minimum du palier n°1 (exemple: si le 1er palier de la rente éducation est de 0 à 5 inclus : x0=0 et x1=6)")] int x0,
             [ExcelArgument(Description = "Age maximum du palier n°1 (exemple: si l'âge maximum est de 5 ans inclus, mettre 6 ans) (x1>x0)")] int x1,
             [ExcelArgument(Description = "Age maximum du palier n°2 (x2>x1) (à défaut de palier 2 mettre x2=x1+1)")] int x2,
@@ -288,7 +289,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Montant de la rente")] double rente,
             [ExcelArgument(Description = "[Opt] 1 si DC en IJ; 2 si DC en INVAL sinon vide si DC en IJ ou en INVAL")] int etat_DC = 0,
             [ExcelArgument(Description = "[Opt] 1: Garantie avec une durée maximale  sinon 0 ou vide")] bool dur_max_gar = false,
@@ -352,7 +353,7 @@ namespace Actu.Functions
             [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
             [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
             [ExcelArgument(Description = "Frais de gestion")] double g,
-            [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+            [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
             [ExcelArgument(Description = "Age minimum du palier n°1 (exemple: si le 1er palier de la rente éducation est de 0 à 5 inclus : x0=0 et x1=6)")] int x0,
             [ExcelArgument(Description = "Age maximum du palier n°1 (exemple: si l'âge maximum est de 5 ans inclus, mettre 6 ans) (x1>x0)")] int x1,
             [ExcelArgument(Description = "Age maximum du palier n°2 (x2>x1) (à défaut de palier 2 mettre x2=x1+1)")] int x2,

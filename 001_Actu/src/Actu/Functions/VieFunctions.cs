@@ -1,3 +1,4 @@
+using ActuAddin;
 using ExcelDna.Integration;
 using log4net;
 using log4net.Config;
@@ -32,7 +33,7 @@ namespace Actu.Functions
         /// must be registered explicitly, or it will not appear in Excel.
         /// </summary>
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Tarif ou PM correspondant au versement d'un capital de 1 euro au décès de la tête d'âge x")]
-        public static object Ax_([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object Ax_([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                 [ExcelArgument(Description = "Age")] double x,
                                 [ExcelArgument(Description = "Taux d'actualisation")] double i,
                                 [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0)
@@ -73,7 +74,7 @@ namespace Actu.Functions
         }
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Tarif ou PM correspondant au versement d'un capital de 1 euro si le décès a lieu entre l'âge x et xt")]
-        public static object Ax_n([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object Ax_n([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                   [ExcelArgument(Description = "Age de départ")] double x,
                                   [ExcelArgument(Description = "Age terme de la garantie")] int xt,
                                   [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -105,8 +106,8 @@ namespace Actu.Functions
         /// order.
         /// </summary>
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Tarif ou PM correspondant au versement d'un capital de 1 euro au premier décès de xy")]
-        public static object Axy_([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-                                   [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+        public static object Axy_([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+                                   [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
                                    [ExcelArgument(Description = "Age de la tête x")] double x,
                                    [ExcelArgument(Description = "Age de la tête y")] double y,
                                    [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -135,7 +136,7 @@ namespace Actu.Functions
         }
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Tarif ou PM correspondant au versement d'une rente annuelle de 1 euro sur la tête d'âge x")]
-        public static object ax([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object ax([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                 [ExcelArgument(Description = "Age")] double x,
                                 [ExcelArgument(Description = "Taux d'actualisation")] double i,
                                 [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0)
@@ -162,7 +163,7 @@ namespace Actu.Functions
         }
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Tarif ou PM correspondant au versement d'une rente annuelle de 1 euro sur la tête d'âge x de durée n années")]
-        public static object axn([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object axn([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                  [ExcelArgument(Description = "Age")] double x,
                                  [ExcelArgument(Description = "Durée")] int n,
                                  [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -191,8 +192,8 @@ namespace Actu.Functions
         }
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Tarif ou PM correspondant au versement d'une rente annuelle de 1 euro sur la tête au premier dècès xy")]
-        public static object axy([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_x,
-                                [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table_y,
+        public static object axy([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_x,
+                                [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table_y,
                                 [ExcelArgument(Description = "Age de la tête x")] double x,
                                 [ExcelArgument(Description = "Age de la tête y")] double y,
                                 [ExcelArgument(Description = "Taux d'actualisation")] double i,
@@ -233,7 +234,7 @@ namespace Actu.Functions
                                      [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
                                      [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
                                      [ExcelArgument(Description = "Frais de gestion")] double g,
-                                     [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table)
+                                     [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table)
         {
             try
             {
@@ -273,8 +274,8 @@ namespace Actu.Functions
                                        [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] int m,
                                        [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
                                        [ExcelArgument(Description = "Frais de gestion")] double g,
-                                       [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string tablex,
-                                       [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string tabley,
+                                       [ExcelArgument(Description = Const.REGULATORY_TABLES)] string tablex,
+                                       [ExcelArgument(Description = Const.REGULATORY_TABLES)] string tabley,
                                        [ExcelArgument(Description = "[Opt] Année de naissance de la tête x")] int ann_nai_x = 0,
                                        [ExcelArgument(Description = "[Opt] Année de naissance de la tête y")] int ann_nai_y = 0,
                                        [ExcelArgument(Description = "[Opt] typ_cal=1 : calcul sans réversion i.e. tête x uniquement, typ_cal=2 : pour la partie réversion uniquement i.e. tête y uniquement sinon 0 par défaut ")] int typ_cal = 0,
@@ -314,7 +315,7 @@ namespace Actu.Functions
                                   [ExcelArgument(Description = "Périodicité annuelle du paiement des rentes (1, 2, 4, 6 ou 12)")] double m,
                                   [ExcelArgument(Description = "e=-1 pour une rente à terme échu et e=1 pour une rente terme à échoir")] double e,
                                   [ExcelArgument(Description = "Frais de gestion")] double g,
-                                  [ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+                                  [ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                   [ExcelArgument(Description = "Age minimum du palier n°1 (exemple: si le 1er palier de la rente éducation est de 0 à 5 inclus : x0=0 et x1=6)")] int x0,
                                   [ExcelArgument(Description = "Age maximum du palier n°1 (exemple: si l'âge maximum est de 5 ans inclus, mettre 6 ans) (x1>x0)")] int x1,
                                   [ExcelArgument(Description = "Age maximum du palier n°2 (x2>x1) (à défaut de palier 2 mettre x2=x1+1)")] int x2,
@@ -349,7 +350,7 @@ namespace Actu.Functions
         /// Python.
         /// </summary>
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne la probabilité qu'une tête d'âge x soit vivante en k")]
-        public static object pxk([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object pxk([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                  [ExcelArgument(Description = "Age")] int x,
                                  [ExcelArgument(Description = "Nombre d'années")] int k,
                                  [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0)
@@ -375,7 +376,7 @@ namespace Actu.Functions
         }
 
         [ExcelFunction(Category = CATEGORY, ExplicitRegistration = true, Description = "Retourne le taux de mortalité annuel")]
-        public static object qx([ExcelArgument(Description = "TG05H, TG05F, TG05U, TH0002VIE, TF0002VIE, TH0002DC, TF0002DC,  certaine... Faire un edit_table(0) pour connaître les tables disponibles")] string table,
+        public static object qx([ExcelArgument(Description = Const.REGULATORY_TABLES)] string table,
                                 [ExcelArgument(Description = "Age")] int x,
                                 [ExcelArgument(Description = "[Opt] Année de naissance")] int annee_nais = 0)
         {
