@@ -67,13 +67,13 @@ namespace ActuAddin
                     // Checks run in order, so the "erreur" text marker passes through as the
                     // Python object before any type test; the float test comes before int, and
                     // both are matched by substring of the Python type name.
-                    object toAdd5 = (element.ToString() == "erreur") ? element :
+                    object toAdd = (element.ToString() == "erreur") ? element :
                                 (element.GetPythonType().ToString().Contains("float")) ? ((PyObject) element).AsManagedObject(typeof(double)) :
                                 (element.GetPythonType().ToString().Contains("int")) ? ((PyObject) element).AsManagedObject(typeof(int)) :
                                 (element.GetPythonType().ToString().Contains("str")) ? element.ToString() :
                                 (element == null) ? ExcelEmpty.Value :
                                 element;
-                    csharpRow.Add(toAdd5);
+                    csharpRow.Add(toAdd);
 
                 }
                 pythonMatrix.Add(csharpRow);
@@ -102,10 +102,10 @@ namespace ActuAddin
             {
                 // Values whose Python type name contains "numpy" become doubles; other elements
                 // stay as Python objects.
-                object toAdd5 = (element.GetPythonType().ToString().Contains("numpy")) ? ((PyObject) element).AsManagedObject(typeof(double)) :
+                object toAdd = (element.GetPythonType().ToString().Contains("numpy")) ? ((PyObject) element).AsManagedObject(typeof(double)) :
                             (element == null) ? ExcelEmpty.Value :
                             element;
-                pythonMatrix.Add(toAdd5);
+                pythonMatrix.Add(toAdd);
 
             }
             return pythonMatrix.ToArray();

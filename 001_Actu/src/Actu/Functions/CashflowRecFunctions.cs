@@ -55,12 +55,12 @@ namespace Actu.Functions
                 {
                     // The module is imported on every call. Python caches imported modules in
                     // sys.modules, so repeat calls reuse the same loaded module.
-                    dynamic f_python = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
 
                     // Arguments are passed by position, so their order must match the Python
                     // function's parameter list exactly. Reordering the Excel parameters does not
                     // reorder this call.
-                    dynamic cash_flow_probable = f_python.CF_P_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i, r, tx_surmortalite, per_cf, check);
+                    dynamic cash_flow_probable = cashflow.CF_P_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i, r, tx_surmortalite, per_cf, check);
                     
                     // The Python result is turned into a flat object array before the GIL is
                     // released, because Excel-DNA can only return .NET values to the sheet.
@@ -117,11 +117,11 @@ namespace Actu.Functions
 
                 using (Py.GIL())
                 {
-                    dynamic f_python = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
 
                     // m and e stay doubles on the way to Python. Per the parameter text, e = -1
                     // means payment in arrears and e = 1 means payment in advance.
-                    dynamic cash_flow_probable = f_python.CF_P_RT_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard, x, xb, xt, i_vie, annee_nais,  r, m, e, g, table, rente, dur_max_gar, dur_max, per_cf, check);
+                    dynamic cash_flow_probable = cashflow.CF_P_RT_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard, x, xb, xt, i_vie, annee_nais,  r, m, e, g, table, rente, dur_max_gar, dur_max, per_cf, check);
 
                     return ActuAddin.Utils.ToVectorAcceptableByCSharp(cash_flow_probable);
                 }
@@ -175,11 +175,11 @@ namespace Actu.Functions
 
                 using (Py.GIL())
                 {
-                    dynamic f_python = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
 
                     // Unlike the other functions, per_cf is passed here without an explicit int
                     // cast.
-                    dynamic cash_flow_probable = f_python.CF_P_RE_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard, x, xt, i_vie, annee_nais, r, m, e, g, table, x0, x1, x2, x3, pal_1, pal_2, pal_3, per_cf, check);
+                    dynamic cash_flow_probable = cashflow.CF_P_RE_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard, x, xt, i_vie, annee_nais, r, m, e, g, table, x0, x1, x2, x3, pal_1, pal_2, pal_3, per_cf, check);
 
                     return ActuAddin.Utils.ToVectorAcceptableByCSharp(cash_flow_probable);
                 }
@@ -224,11 +224,11 @@ namespace Actu.Functions
 
                 using (Py.GIL())
                 {
-                    dynamic f_python = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
 
                     // etat_DC narrows which death state counts. Per the parameter text, 1 means
                     // death in IJ, 2 means death in INVAL, and the default 0 covers both.
-                    dynamic cash_flow_probable = f_python.CF_P_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard, r, tx_surmortalite, etat_DC, per_cf, check);
+                    dynamic cash_flow_probable = cashflow.CF_P_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard, r, tx_surmortalite, etat_DC, per_cf, check);
 
                     return ActuAddin.Utils.ToVectorAcceptableByCSharp(cash_flow_probable);
 
@@ -284,11 +284,11 @@ namespace Actu.Functions
 
                 using (Py.GIL())
                 {
-                    dynamic f_python = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
 
                     // dur_max is only meaningful when dur_max_gar is true, according to the
                     // parameter descriptions. Both are always passed through to Python regardless.
-                    dynamic cash_flow_probable = f_python.CF_P_RT_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard, x, xb, xt, i_vie, annee_nais, r, m, e, g, table,rente, etat_DC, dur_max_gar, dur_max, per_cf, check);
+                    dynamic cash_flow_probable = cashflow.CF_P_RT_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard, x, xb, xt, i_vie, annee_nais, r, m, e, g, table,rente, etat_DC, dur_max_gar, dur_max, per_cf, check);
 
                     return ActuAddin.Utils.ToVectorAcceptableByCSharp(cash_flow_probable);
 
@@ -348,9 +348,9 @@ namespace Actu.Functions
 
                 using (Py.GIL())
                 {
-                    dynamic f_python = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
 
-                    dynamic cash_flow_probable = f_python.CF_P_RE_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard,x, xt, i_vie, annee_nais, r, m, e, g, table, x0, x1, x2, x3, pal_1, pal_2, pal_3, etat_DC, per_cf, check);
+                    dynamic cash_flow_probable = cashflow.CF_P_RE_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard,x, xt, i_vie, annee_nais, r, m, e, g, table, x0, x1, x2, x3, pal_1, pal_2, pal_3, etat_DC, per_cf, check);
 
                     return ActuAddin.Utils.ToVectorAcceptableByCSharp(cash_flow_probable);
 

@@ -52,11 +52,11 @@ namespace Actu.Functions
                 {
                     // Python keeps imported modules in sys.modules, so importing on every call
                     // loads the module only once per interpreter.
-                    dynamic np = Py.Import("Actu_CF");
-                    dynamic dyn = np.CF_ax_interpole(table, x, i, annee_nais, per_cf, check);
+                    dynamic cashflow = Py.Import("Actu_CF");
+                    dynamic result = cashflow.CF_ax_interpole(table, x, i, annee_nais, per_cf, check);
                     // Converted while the GIL is still held, because the result is still a live
                     // Python object.
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -96,11 +96,11 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
                     // Argument order: table, x, n, i, r, then the optional values, matching
                     // CF_axn_interpole by position.
-                    dynamic dyn = np.CF_axn_interpole(table, x, n, i, r, annee_nais, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic result = cashflow.CF_axn_interpole(table, x, n, i, r, annee_nais, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -137,11 +137,11 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
                     // The two tables are passed before the two ages. Swapping table_x and table_y
                     // changes the result unless both tables are the same.
-                    dynamic dyn = np.CF_axy_interpole(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic result = cashflow.CF_axy_interpole(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -175,9 +175,9 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
-                    dynamic dyn = np.CF_g_Ax_interpole(table, x, i, annee_nais, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic cashflow = Py.Import("Actu_CF");
+                    dynamic result = cashflow.CF_g_Ax_interpole(table, x, i, annee_nais, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -213,10 +213,10 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
                     // Maps to CF_g_Ax_n_interpole, with xt passed where CF_axn passes n.
-                    dynamic dyn = np.CF_g_Ax_n_interpole(table, x, xt, i, r, annee_nais, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic result = cashflow.CF_g_Ax_n_interpole(table, x, xt, i, r, annee_nais, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -252,9 +252,9 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
-                    dynamic dyn = np.CF_g_Axy_interpole(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic cashflow = Py.Import("Actu_CF");
+                    dynamic result = cashflow.CF_g_Axy_interpole(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -294,12 +294,12 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
                     // Positional order x, xb, xt, i, annee_nais, r, m, e, g, table, per_cf, check.
                     // The Python function receives no names, so reordering parameters here
                     // silently swaps values.
-                    dynamic dyn = np.CF_ax_flex(x, xb, xt, i, annee_nais, r, m, e, g, table, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic result = cashflow.CF_ax_flex(x, xb, xt, i, annee_nais, r, m, e, g, table, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -346,11 +346,11 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
                     // Nineteen positional arguments. The order must match CF_P_RT_XY_interpole
                     // exactly, with tablex and tabley after the fee g.
-                    dynamic dyn = np.CF_P_RT_XY_interpole(x, xb, xt, y, yb, yt, tx_reversion, i, m, e, g, tablex, tabley, ann_nai_x, ann_nai_y, typ_cal, x_dcd, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic result = cashflow.CF_P_RT_XY_interpole(x, xb, xt, y, yb, yt, tx_reversion, i, m, e, g, tablex, tabley, ann_nai_x, ann_nai_y, typ_cal, x_dcd, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)
@@ -397,11 +397,11 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic np = Py.Import("Actu_CF");
+                    dynamic cashflow = Py.Import("Actu_CF");
                     // Band bounds and amounts are passed after the table, in the order bounds then
                     // amounts, followed by the optional per_cf and check.
-                    dynamic dyn = np.CF_P_RE(x, xt, i, annee_nais, r, m, e, g, table, x0, x1, x2, x3, pal_1, pal_2, pal_3, per_cf, check);
-                    return Utils.ToVectorAcceptableByCSharp(dyn);
+                    dynamic result = cashflow.CF_P_RE(x, xt, i, annee_nais, r, m, e, g, table, x0, x1, x2, x3, pal_1, pal_2, pal_3, per_cf, check);
+                    return Utils.ToVectorAcceptableByCSharp(result);
                 }
             }
             catch (Exception ex)

@@ -61,11 +61,11 @@ namespace Actu.Functions
                     // The arguments are handed over unchanged, including annee_nais when it is 0.
                     // Any meaning of 0 as "no birth year", and any range check on the age or the
                     // rate, is left to the Python function of the same name.
-                    dynamic pyTable = pyActufun.Dx(table, x, i, annee_nais);
+                    dynamic result = pyActufun.Dx(table, x, i, annee_nais);
                     // The cast runs while the GIL is still held. If the Python result cannot be
                     // converted to a double, the exception goes to the catch below and the cell
                     // gets an error string.
-                    return (double)pyTable;
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -97,8 +97,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dx. Only the Python function called is different.
-                    dynamic pyTable = pyActufun.Nx(table, x, i, annee_nais);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Nx(table, x, i, annee_nais);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -126,8 +126,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dx. Only the Python function called is different.
-                    dynamic pyTable = pyActufun.Rx(table, x, i, annee_nais);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Rx(table, x, i, annee_nais);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -155,8 +155,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dx. Only the Python function called is different.
-                    dynamic pyTable = pyActufun.Sx(table, x, i, annee_nais);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Sx(table, x, i, annee_nais);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -184,8 +184,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dx. Only the Python function called is different.
-                    dynamic pyTable = pyActufun.Mx(table, x, i, annee_nais);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Mx(table, x, i, annee_nais);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -213,8 +213,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dx. Only the Python function called is different.
-                    dynamic pyTable = pyActufun.Cx(table, x, i, annee_nais);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Cx(table, x, i, annee_nais);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -256,8 +256,8 @@ namespace Actu.Functions
                     // use int. Python therefore receives them as floats, not integers. The
                     // argument order must match the Python signature, with the tables first, then
                     // the ages, the rate and the birth years.
-                    dynamic pyTable = pyActufun.Dxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Dxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -288,8 +288,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dxy, with the arguments in the same order.
-                    dynamic pyTable = pyActufun.Nxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Nxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -320,8 +320,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dxy, with the arguments in the same order.
-                    dynamic pyTable = pyActufun.Cxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Cxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -352,8 +352,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dxy, with the arguments in the same order.
-                    dynamic pyTable = pyActufun.Rxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Rxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -384,8 +384,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dxy, with the arguments in the same order.
-                    dynamic pyTable = pyActufun.Sxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Sxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
+                    return (double)result;
                 }
             }
             catch (Exception ex)
@@ -416,8 +416,8 @@ namespace Actu.Functions
                 {
                     dynamic pyActufun = Py.Import("Actu_Functions");
                     // Same steps as Dxy, with the arguments in the same order.
-                    dynamic pyTable = pyActufun.Mxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
-                    return (double)pyTable;
+                    dynamic result = pyActufun.Mxy(table_x, table_y, x, y, i, annee_nais_x, annee_nais_y);
+                    return (double)result;
                 }
             }
             catch (Exception ex)

@@ -65,11 +65,11 @@ namespace Actu.Functions
                     // Py.Import looks up the module on every call. Python caches imported modules,
                     // so only the first call pays the load cost, but the module must be findable
                     // on the Python path set up by the add-in.
-                    dynamic prdt = Py.Import("Actu_Functions");
+                    dynamic actuFunctions = Py.Import("Actu_Functions");
                     // The Python result is unboxed to a .NET double while the GIL is still held.
                     // If the module returns None or a non-numeric object, the cast throws, and the
                     // catch below turns it into the "#ERROR" string.
-                    return (double)(prdt.P_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i, r, tx_surmortalite));
+                    return (double)(actuFunctions.P_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i, r, tx_surmortalite));
                 }
             }
             catch (Exception e)
@@ -132,9 +132,9 @@ namespace Actu.Functions
                     // match P_RT_DC_INV_interpole exactly, since reordering the Excel parameters
                     // here without changing the call would silently swap inputs such as the two
                     // discount rates.
-                    dynamic prdt = Py.Import("Actu_Functions");
+                    dynamic actuFunctions = Py.Import("Actu_Functions");
                     // Appel python ici
-                    return (double)(prdt.P_RT_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard,
+                    return (double)(actuFunctions.P_RT_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard,
                     x, xb, xt, i_vie, annee_nais,
                     r,
                     m, e, g, table, rente, dur_max_gar, dur_max
@@ -203,9 +203,9 @@ namespace Actu.Functions
                     // closed-off bracket set to the previous bound plus one, as the parameter
                     // descriptions state. Nothing checks this on the .NET side; the values are
                     // forwarded as entered.
-                    dynamic prdt = Py.Import("Actu_Functions");
+                    dynamic actuFunctions = Py.Import("Actu_Functions");
                     // Appel python ici
-                    return (double)(prdt.P_RE_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard,
+                    return (double)(actuFunctions.P_RE_DC_INV_interpole(age_INV, anc_INV, age_limite_INV, i_iard,
                     x, xt, i_vie, annee_nais,
                     r,
                     m, e, g, table,
@@ -251,11 +251,11 @@ namespace Actu.Functions
                 }
                 using (Py.GIL())
                 {
-                    dynamic prdt = Py.Import("Actu_Functions");
+                    dynamic actuFunctions = Py.Import("Actu_Functions");
                     // Here etat_DC is passed last but one, while the Python side receives it as
                     // its ninth positional argument. With etat_DC at 0 (the default when the cell
                     // is empty), death in either state is counted.
-                    return (double)(prdt.P_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard, r,
+                    return (double)(actuFunctions.P_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard, r,
                     tx_surmortalite, etat_DC));
                 }
             }
@@ -306,11 +306,11 @@ namespace Actu.Functions
 
                 using (Py.GIL())
                 {
-                    dynamic prdt = Py.Import("Actu_Functions");
+                    dynamic actuFunctions = Py.Import("Actu_Functions");
                     // etat_DC sits between rente and the guarantee options in this call. Its
                     // position in the Python signature differs from its position in P_DC_IJ, so
                     // each call must be checked against its own Python function.
-                    return (double)(prdt.P_RT_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV,
+                    return (double)(actuFunctions.P_RT_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV,
                     i_iard,
                     x, xb, xt, i_vie, annee_nais,
                     r,
@@ -379,10 +379,10 @@ namespace Actu.Functions
                     // The call order is the IJ-specific arguments, then the shared pension
                     // arguments, then the brackets, with etat_DC last. This mirrors P_RE_DC_INV
                     // apart from the extra IJ limits and etat_DC.
-                    dynamic prdt = Py.Import("Actu_Functions");
+                    dynamic actuFunctions = Py.Import("Actu_Functions");
                     // Appel python ici
                     return (double)(
-                    prdt.P_RE_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard,
+                    actuFunctions.P_RE_DC_IJ_interpole(age_IJ, anc_IJ, anc_limite_IJ, age_limite_IJ, age_limite_INV, i_iard,
                     x, xt, i_vie, annee_nais,
                     r,
                     m, e, g, table,
