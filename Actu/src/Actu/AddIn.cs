@@ -1,11 +1,9 @@
 using ExcelDna.Integration;
 using ExcelDna.Registration;
 using log4net;
-using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.IO;
 using ExcelDna.IntelliSense;
-using System.Runtime.CompilerServices;
 using ActuAddin;
 using Python.Runtime;
 using System.Windows.Forms;

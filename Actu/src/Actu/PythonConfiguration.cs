@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using log4net;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using ExcelDna.Integration;
 
 namespace Actu

@@ -2,9 +2,6 @@ using System;
 using ExcelDna.Integration;
 using Python.Runtime;
 
-using LicenseManagement;
-using Actu;
-
 namespace Actu.Functions
 {
     /// <summary>

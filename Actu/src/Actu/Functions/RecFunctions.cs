@@ -2,8 +2,6 @@ using System;
 using ExcelDna.Integration;
 using Python.Runtime;
 using ActuAddin;
-using LicenseManagement;
-using System.Windows.Forms;
 
 
 

@@ -1,11 +1,8 @@
 using ActuAddin;
 using ExcelDna.Integration;
 using log4net;
-using log4net.Config;
-using Microsoft.CSharp.RuntimeBinder;
 using Python.Runtime;
 using System;
-using System.Dynamic;
 
 namespace Actu.Functions
 {
